@@ -16,7 +16,7 @@ namespace plugins
     {
         const string VERSAO = "v1.0.0 07/11/2014";
         private string protocolo;
-        const string NAMESPACE = "http://ws.megasoftarrecadanet.com.br/iss";
+        internal const string NAMESPACE = "http://ws.megasoftarrecadanet.com.br/iss";
         const string CABECALHO = "<cabecalho versao=\"1.00\"><versaoDados>1</versaoDados></cabecalho>";
 
         public void RetornaURLs(ref string producao, ref string homologacao)
