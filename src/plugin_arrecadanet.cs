@@ -57,10 +57,9 @@ namespace plugins
             // Rewrites the declaration to name utf-8 explicitly. It only matches when the
             // serializer emits the bare declaration text exactly as written here.
             xmlEnvio = xmlEnvio.Replace("<?xml version=\"1.0\"?>", "<?xml version=\"1.0\"  encoding=\"utf-8\"?>");
-            // Strips the xsi/xsd namespace declarations from the root element so the signed
-            // document carries only the element's own content. This only matches the exact
-            // attribute order shown.
-            xmlEnvio = xmlEnvio.Replace("<EnviarLoteRpsEnvio xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\">", "<EnviarLoteRpsEnvio>");
+            // Strips the xsi/xsd namespace declarations, in either order, from the root element so
+            // the signed document carries only the element's own content.
+            xmlEnvio = xmlEnvio.Replace(" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\"", "").Replace(" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"", "");
 
 
             // Assina arquivo
@@ -132,11 +131,13 @@ namespace plugins
         }
 
         /// <summary>
-        /// The body only logs, so resposta is returned unchanged.
+        /// Answers with the not-implemented message: the municipal service has no synchronous
+        /// reception.
         /// </summary>
         public void BeltaroEnviarLoteRpsSincrono(nfsetipos.BeltaroEnviarLoteRpsEnvio envio, string url, X509Certificate2 certificado, int tentativas, int intervalo, ref string resposta)
         {
             Log.WriteLine("plugin_arrecadanet BeltaroEnviarLoteRpsSincrono " + VERSAO);
+            resposta = Rotinas.OperacaoNaoImplementada("EnviarLoteRpsSincrono");
         }
 
         /// <summary>
@@ -186,15 +187,13 @@ namespace plugins
             stm.Read(buf, 0, (int)stm.Length);
             string xmlResposta = System.Text.Encoding.UTF8.GetString(buf);
 
-            // Swaps the serializer's xsi/xsd declarations for the ABRASF default namespace so the
-            // caller parses the reply in the namespace it expects. This only matches the exact
-            // attribute order shown.
-            xmlResposta = xmlResposta.Replace("xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"", "xmlns=\"http://www.abrasf.org.br/nfse.xsd\"");
+            // Swaps the serializer's xsi/xsd declarations, in either order, for the ABRASF default
+            // namespace so the caller parses the reply in the namespace it expects.
+            xmlResposta = xmlResposta.Replace(" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"", "").Replace("xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\"", "xmlns=\"http://www.abrasf.org.br/nfse.xsd\"");
             Log.WriteLine("RESPOSTA\r\n" + xmlResposta);
-            // Inserts a fixed Situacao element at character offset 95 of the rewritten text. The
-            // offset depends on the exact declaration and root-element text produced above. If
-            // that prefix changes length, the element lands somewhere else.
-            resposta = xmlResposta.Insert(95, "<Situacao>4</Situacao>\r\n");
+            // Inserts a fixed Situacao element as the root's first child, right after the root's
+            // start tag.
+            resposta = xmlResposta.Insert(xmlResposta.IndexOf('>', xmlResposta.IndexOf("<ConsultarLoteRpsResposta")) + 1, "<Situacao>4</Situacao>\r\n");
             
         }
 
@@ -244,7 +243,7 @@ namespace plugins
             stm.Read(buf, 0, (int)stm.Length);
             string xmlResposta = System.Text.Encoding.UTF8.GetString(buf);
 
-            xmlResposta = xmlResposta.Replace("xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"", "xmlns=\"http://www.abrasf.org.br/nfse.xsd\"");
+            xmlResposta = xmlResposta.Replace(" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"", "").Replace("xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\"", "xmlns=\"http://www.abrasf.org.br/nfse.xsd\"");
             Log.WriteLine("RESPOSTA\r\n" + xmlResposta);
             resposta = xmlResposta;
         }

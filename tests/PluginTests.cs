@@ -30,12 +30,13 @@ public class PluginTests
     }
 
     [Fact]
-    public void ConsultaPorFaixaECancelamento_RespondemNaoImplementada()
+    public void EnvioSincronoConsultaPorFaixaECancelamento_RespondemNaoImplementada()
     {
-        string faixa = null, cancelamento = null;
+        string sincrono = null, faixa = null, cancelamento = null;
+        plugin.BeltaroEnviarLoteRpsSincrono(new BeltaroEnviarLoteRpsEnvio(), "http://127.0.0.1:1/", null, 3, 1000, ref sincrono);
         plugin.BeltaroConsultarNfse(new BeltaroConsultarNfseEnvio(), "http://127.0.0.1:1/", null, ref faixa);
         plugin.BeltaroCancelarNfse(new BeltaroCancelarNfseEnvio(), "http://127.0.0.1:1/", null, ref cancelamento);
-        foreach (var (resposta, operacao) in new[] { (faixa, "ConsultarNfseFaixa"), (cancelamento, "CancelarNfse") })
+        foreach (var (resposta, operacao) in new[] { (sincrono, "EnviarLoteRpsSincrono"), (faixa, "ConsultarNfseFaixa"), (cancelamento, "CancelarNfse") })
         {
             var doc = new XmlDocument();
             doc.LoadXml(resposta);

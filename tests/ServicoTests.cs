@@ -15,6 +15,7 @@ using Xunit;
 
 public class ServicoTests : IDisposable
 {
+    const string ABRASF = "http://www.abrasf.org.br/nfse.xsd";
     readonly IPluginSolucao plugin = new plugins.plugin_arrecadanet();
     readonly ServidorIss servidor;
     readonly string url;
@@ -39,7 +40,7 @@ public class ServicoTests : IDisposable
     static T Le<T>(string arquivo)
     {
         using (var leitor = File.OpenRead(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "example", arquivo)))
-            return (T)new XmlSerializer(typeof(T), "http://www.abrasf.org.br/nfse.xsd").Deserialize(leitor);
+            return (T)new XmlSerializer(typeof(T), ABRASF).Deserialize(leitor);
     }
 
     static X509Certificate2 Certificado()
@@ -98,5 +99,46 @@ public class ServicoTests : IDisposable
     {
         var protocolo = Envia(Le<BeltaroEnviarLoteRpsEnvio>("enviar.xml"), null);
         Assert.Null(servidor.Lotes[protocolo].Signature);
+    }
+
+    XmlElement ConsultaLote(string protocolo)
+    {
+        var envio = Le<BeltaroConsultarLoteRpsEnvio>("consultar-lote.xml");
+        envio.ConsultarLoteRpsEnvio.Protocolo = protocolo;
+        string resposta = null;
+        plugin.BeltaroConsultarLoteRps(envio, url, null, ref resposta);
+        var raiz = Xml(resposta);
+        Assert.Equal(ABRASF, raiz.NamespaceURI);
+        Assert.Equal("Situacao", raiz.FirstChild.LocalName);
+        Assert.Equal("4", raiz.FirstChild.InnerText);
+        return raiz;
+    }
+
+    [Fact]
+    public void ConsultarLote_ListaAsNfseDoLoteComSituacaoPrimeiro()
+    {
+        var raiz = ConsultaLote(Envia(Le<BeltaroEnviarLoteRpsEnvio>("enviar.xml"), Certificado()));
+        var rps = raiz.GetElementsByTagName("IdentificacaoRps", ABRASF).Cast<XmlElement>().Select(e => e["Numero", ABRASF].InnerText);
+        Assert.Equal(new[] { "1", "2" }, rps);
+    }
+
+    [Fact]
+    public void ConsultarLote_ProtocoloDesconhecidoTrazAMensagemDoServico()
+    {
+        var raiz = ConsultaLote("0");
+        Assert.Equal("E86", raiz["ListaMensagemRetorno", ABRASF]["MensagemRetorno", ABRASF]["Codigo", ABRASF].InnerText);
+    }
+
+    [Fact]
+    public void ConsultarNfseRps_DevolveANfseDoRpsNoNamespaceAbrasf()
+    {
+        Envia(Le<BeltaroEnviarLoteRpsEnvio>("enviar.xml"), Certificado());
+        string resposta = null;
+        plugin.BeltaroConsultarNfseRps(Le<BeltaroConsultarNfseRpsEnvio>("consultar-rps.xml"), url, null, ref resposta);
+        var raiz = Xml(resposta);
+        Assert.Equal(ABRASF, raiz.NamespaceURI);
+        var nfse = raiz["CompNfse", ABRASF]["Nfse", ABRASF]["InfNfse", ABRASF];
+        Assert.Equal("2", nfse["IdentificacaoRps", ABRASF]["Numero", ABRASF].InnerText);
+        Assert.Equal("12345678909", nfse["TomadorServico", ABRASF].GetElementsByTagName("Cpf", ABRASF)[0].InnerText);
     }
 }
