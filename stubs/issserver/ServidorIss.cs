@@ -134,7 +134,7 @@ namespace issserver
                 };
             }
 
-            var protocolo = DateTime.Now.ToString("yyyyMMdd") + (++ultimoProtocolo).ToString("D6");
+            var protocolo = (++ultimoProtocolo).ToString("D10");
             Lotes[protocolo] = envio;
             notasPorLote[protocolo] = envio.LoteRps.ListaRps.Select(rps => Emite(rps.InfRps)).ToArray();
             return new EnviarLoteRpsResposta { NumeroLote = envio.LoteRps.NumeroLote, DataRecebimento = DateTime.Now, Protocolo = protocolo };
