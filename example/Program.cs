@@ -1,11 +1,9 @@
 // The host's part, no more: loads the plug-in as the host program does and runs one operation.
 // example.exe OPERACAO [URL ARQUIVO [CERTIFICADO.pfx SENHA]]
 using System;
-using System.Globalization;
 using System.IO;
 using System.Reflection;
 using System.Security.Cryptography.X509Certificates;
-using System.Threading;
 using System.Xml.Serialization;
 using nfsecomum;
 using nfsetipos;
@@ -29,7 +27,6 @@ static class Program
         }
         var pasta = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
         var plugin = (IPluginSolucao)Assembly.LoadFrom(Path.Combine(pasta, "plugin_arrecadanet.dll")).CreateInstance("plugins.plugin_arrecadanet");
-        Thread.CurrentThread.CurrentCulture = new CultureInfo("pt-BR");
         var certificado = args.Length == 5 ? new X509Certificate2(args[3], args[4]) : null;
         string url = args.Length > 1 ? args[1] : null, arquivo = args.Length > 2 ? args[2] : null, resposta = null;
         switch (args[0])

@@ -138,6 +138,8 @@ namespace nfse_arrecadanet
         public int CodigoMunicipio;
         public string Uf;
         public int Cep;
+        [XmlIgnore]
+        public bool CepSpecified;
     }
 
     public class tcContato

@@ -1,6 +1,8 @@
 using nfse_arrecadanet;
 using nfsetipos;
 using System;
+using System.Globalization;
+using System.Text.RegularExpressions;
 
 namespace plugins
 {
@@ -183,9 +185,10 @@ namespace plugins
                     TomadorDest.Endereco.Bairro = TomadorOrg.Endereco.Bairro;
                     TomadorDest.Endereco.CodigoMunicipio = TomadorOrg.Endereco.CodigoMunicipio;
                     TomadorDest.Endereco.Uf = TomadorOrg.Endereco.Uf;
-                    // The target CEP is numeric. A CEP with a hyphen, any other non-digit, or an
-                    // empty value makes Int32.Parse throw and aborts the whole batch.
-                    TomadorDest.Endereco.Cep = Int32.Parse(TomadorOrg.Endereco.Cep);
+                    // The target CEP is numeric: only its digits are sent, and an empty CEP is left out.
+                    var l_cep = Regex.Replace(TomadorOrg.Endereco.Cep ?? "", "[^0-9]", "");
+                    TomadorDest.Endereco.CepSpecified = l_cep.Length > 0;
+                    TomadorDest.Endereco.Cep = TomadorDest.Endereco.CepSpecified ? Int32.Parse(l_cep) : 0;
                 }
 
                 if (TomadorOrg.Contato != null)
@@ -300,8 +303,8 @@ namespace plugins
                 nfseDest.EnderecoPrestadorServico.CodigoMunicipio = nfseOrig.PrestadorServico.Endereco.CodigoMunicipio;
                 nfseDest.EnderecoPrestadorServico.Uf = nfseOrig.PrestadorServico.Endereco.Uf;
                 nfseDest.EnderecoPrestadorServico.CodigoPaisSpecified = false;
-                // The municipal CEP is numeric. Leading zeros are lost when it becomes text.
-                nfseDest.EnderecoPrestadorServico.Cep = nfseOrig.PrestadorServico.Endereco.Cep.ToString();
+                // The municipal CEP is numeric; as text it takes back its eight digits.
+                nfseDest.EnderecoPrestadorServico.Cep = nfseOrig.PrestadorServico.Endereco.CepSpecified ? nfseOrig.PrestadorServico.Endereco.Cep.ToString("00000000") : null;
             }
             
             if (nfseOrig.OrgaoGerador != null)
@@ -430,7 +433,7 @@ namespace plugins
                     l_info.Tomador.Endereco.CodigoMunicipio = nfseOrig.TomadorServico.Endereco.CodigoMunicipio;
                     l_info.Tomador.Endereco.Uf = nfseOrig.TomadorServico.Endereco.Uf;
                     l_info.Tomador.Endereco.CodigoPaisSpecified = false;
-                    l_info.Tomador.Endereco.Cep = nfseOrig.TomadorServico.Endereco.Cep.ToString();
+                    l_info.Tomador.Endereco.Cep = nfseOrig.TomadorServico.Endereco.CepSpecified ? nfseOrig.TomadorServico.Endereco.Cep.ToString("00000000") : null;
                 }
                 if (nfseOrig.TomadorServico.Contato != null)
                 {
@@ -467,15 +470,16 @@ namespace plugins
     }
 
         /// <summary>
-        /// Appends ",00" when the value's text has no comma, then parses it back. Under a culture
-        /// whose decimal separator is a comma, 150 becomes 150.00, so the scale is 2. Values that
-        /// already show a comma come back unchanged.
+        /// Appends ",00" when the value's text in the pt-BR culture has no comma, then parses it
+        /// back in that culture, whatever the thread's culture: 150 becomes 150.00, so the scale
+        /// is 2. Values that already show a comma come back unchanged.
         /// </summary>
         public static decimal incluidecimal(decimal valor)
         {
-            if (!valor.ToString().Contains(","))
+            var l_cultura = new CultureInfo("pt-BR");
+            if (!valor.ToString(l_cultura).Contains(","))
             {
-                valor = Convert.ToDecimal(valor.ToString() + ",00");
+                valor = Convert.ToDecimal(valor.ToString(l_cultura) + ",00", l_cultura);
                 return valor;
             }
             else

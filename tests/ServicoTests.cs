@@ -22,7 +22,6 @@ public class ServicoTests : IDisposable
 
     public ServicoTests()
     {
-        Thread.CurrentThread.CurrentCulture = new CultureInfo("pt-BR");
         var livre = new TcpListener(IPAddress.Loopback, 0);
         livre.Start();
         var porta = ((IPEndPoint)livre.LocalEndpoint).Port;
@@ -62,10 +61,15 @@ public class ServicoTests : IDisposable
         return Xml(resposta)["Protocolo"].InnerText;
     }
 
-    [Fact]
-    public void EnviarLote_AssinaConverteEDevolveProtocolo()
+    [Theory]
+    [InlineData("pt-BR")]
+    [InlineData("en-US")]
+    public void EnviarLote_AssinaConverteEDevolveProtocolo(string cultura)
     {
-        var protocolo = Envia(Le<BeltaroEnviarLoteRpsEnvio>("enviar.xml"), Certificado());
+        Thread.CurrentThread.CurrentCulture = new CultureInfo(cultura);
+        var envio = Le<BeltaroEnviarLoteRpsEnvio>("enviar.xml");
+        envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[1].InfDeclaracaoPrestacaoServico.Tomador.Endereco.Cep = "01310-100";
+        var protocolo = Envia(envio, Certificado());
 
         var recebido = servidor.Lotes[protocolo];
         Assert.Equal("Signature", recebido.Signature.LocalName);
@@ -75,6 +79,7 @@ public class ServicoTests : IDisposable
         Assert.Equal(0.05m, rps.Servico.Valores.Aliquota);
         Assert.Equal(846.00m, rps.Servico.Valores.ValorLiquidoNfse);
         Assert.Equal(1, rps.NaturezaOperacao);
+        Assert.Equal(1310100, recebido.LoteRps.ListaRps[1].InfRps.Tomador.Endereco.Cep);
     }
 
     [Theory]
