@@ -476,7 +476,7 @@ namespace plugins
         /// </summary>
         public static decimal incluidecimal(decimal valor)
         {
-            var l_cultura = new CultureInfo("pt-BR");
+            var l_cultura = CultureInfo.GetCultureInfo("pt-BR");
             if (!valor.ToString(l_cultura).Contains(","))
             {
                 valor = Convert.ToDecimal(valor.ToString(l_cultura) + ",00", l_cultura);
