@@ -1,5 +1,3 @@
-using System.Globalization;
-using System.Threading;
 using System.Xml;
 using nfsecomum;
 using nfsetipos;
@@ -8,11 +6,6 @@ using Xunit;
 public class PluginTests
 {
     readonly IPluginSolucao plugin = new plugins.plugin_arrecadanet();
-
-    public PluginTests()
-    {
-        Thread.CurrentThread.CurrentCulture = new CultureInfo("pt-BR");
-    }
 
     static tcCpfCnpj Cnpj(string numero)
     {
