@@ -328,7 +328,7 @@ namespace plugins
             }
             l_info.Rps.DataEmissao = nfseOrig.DataEmissaoRps;
             // The RPS status is always reported as 1, whatever the source says.
-            l_info.Rps.Status = (sbyte)1;
+            l_info.Rps.Status = 1;
             l_info.Rps.RpsSubstituido = null;
 
             l_info.Competencia = nfseOrig.Competencia;
@@ -479,8 +479,7 @@ namespace plugins
             var l_cultura = CultureInfo.GetCultureInfo("pt-BR");
             if (!valor.ToString(l_cultura).Contains(","))
             {
-                valor = Convert.ToDecimal(valor.ToString(l_cultura) + ",00", l_cultura);
-                return valor;
+                return Convert.ToDecimal(valor.ToString(l_cultura) + ",00", l_cultura);
             }
             else
             return valor;
